@@ -460,6 +460,7 @@ namespace UnityEngine
 
         protected Collider() => all.Add(this);
 
+        internal override void OnDestroyed() => all.Remove(this);
         internal abstract float DistanceTo(Vector3 point);
     }
 
@@ -482,7 +483,7 @@ namespace UnityEngine
         {
             Vector3 dir = direction.normalized;
             List<RaycastHit> hits = new List<RaycastHit>();
-            foreach (Collider collider in Live())
+            foreach (Collider collider in Collider.all)
             {
                 float At(float t) => collider.DistanceTo(origin + dir * t);
                 // The distance to a box is convex along a line: find its closest approach, then
@@ -506,9 +507,7 @@ namespace UnityEngine
             return hits.ToArray();
         }
 
-        public static Collider[] OverlapSphere(Vector3 position, float radius) => Live().Where(c => c.DistanceTo(position) <= radius).ToArray();
-
-        private static IEnumerable<Collider> Live() => Collider.all.Where(c => c != null);
+        public static Collider[] OverlapSphere(Vector3 position, float radius) => Collider.all.Where(c => c.DistanceTo(position) <= radius).ToArray();
     }
 
     public static class Time
