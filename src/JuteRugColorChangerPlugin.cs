@@ -51,6 +51,7 @@ namespace JuteRugColorChanger
         private static Texture2D windowBackground;
         private static Texture2D buttonNormal;
         private static Texture2D buttonHover;
+        private static Texture2D cancelHover;
         private static Texture2D inputBackground;
         private static Texture2D sliderThumb;
 
@@ -583,6 +584,7 @@ namespace JuteRugColorChanger
             windowBackground = CreateSolidTexture(new Color(0.12f, 0.12f, 0.14f, 0.96f));
             buttonNormal = CreateSolidTexture(new Color(0.22f, 0.22f, 0.26f, 1f));
             buttonHover = CreateSolidTexture(new Color(0.35f, 0.55f, 0.85f, 1f));
+            cancelHover = CreateSolidTexture(new Color(0.7f, 0.25f, 0.25f, 1f));
             inputBackground = CreateSolidTexture(new Color(0.08f, 0.08f, 0.1f, 1f));
             sliderThumb = CreateSolidTexture(Color.white);
         }
@@ -604,6 +606,7 @@ namespace JuteRugColorChanger
             if (windowBackground != null) Object.Destroy(windowBackground);
             if (buttonNormal != null) Object.Destroy(buttonNormal);
             if (buttonHover != null) Object.Destroy(buttonHover);
+            if (cancelHover != null) Object.Destroy(cancelHover);
             if (inputBackground != null) Object.Destroy(inputBackground);
             if (sliderThumb != null) Object.Destroy(sliderThumb);
         }
@@ -844,7 +847,7 @@ namespace JuteRugColorChanger
             GUIStyle cancelStyle = new GUIStyle(applyStyle)
             {
                 normal = { textColor = new Color(0.8f, 0.6f, 0.6f), background = buttonNormal },
-                hover = { textColor = Color.white, background = CreateSolidTexture(new Color(0.7f, 0.25f, 0.25f, 1f)) }
+                hover = { textColor = Color.white, background = cancelHover }
             };
 
             if (GUI.Button(new Rect(margin + btnW + 8, y, btnW, 34), "✕ Cancel", cancelStyle))

@@ -250,6 +250,10 @@ namespace JuteRugColorChanger.Tests
             {
                 Program.Run("key Minus");
                 Program.Run(FirstPreset);
+                // Drawing the window each frame makes no new texture
+                int id = new Texture2D(1, 1).GetInstanceID();
+                Program.Run("frame");
+                Assert.Equal(id + 1, new Texture2D(1, 1).GetInstanceID());
                 Program.Run(close);
                 Assert.False(PickerOpen);
                 Assert.Equal("3366CC", ZdoOf(Rug).GetString("RugColor", ""));
