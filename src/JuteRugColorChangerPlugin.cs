@@ -121,7 +121,7 @@ namespace JuteRugColorChanger
             }
         }
 
-        private HarmonyLib.Harmony harmony;
+        private Harmony harmony;
 
         void Awake()
         {
@@ -297,7 +297,7 @@ namespace JuteRugColorChanger
 
                 if (found == null)
                 {
-                    Log.LogInfo($"[TryOpen] No rug found nearby");
+                    Log.LogInfo("[TryOpen] No rug found nearby");
                     return;
                 }
             }
