@@ -677,7 +677,7 @@ namespace JuteRugColorChanger
                 float dx = mousePos.x - (wheelRect.x + indicatorRadius);
                 // GUI y grows downward, while in the wheel texture y grows upward, so dy is
                 // flipped to get the same angle the wheel texture was built with.
-                float dy = -1 * (mousePos.y - (wheelRect.y + indicatorRadius));
+                float dy = -(mousePos.y - (wheelRect.y + indicatorRadius));
                 float dist = Mathf.Sqrt(dx * dx + dy * dy);
                 // Clicks outside the wheel radius are left alone so the brightness slider can take
                 // them. Event.Use marks handled clicks, so later controls ignore them.
