@@ -47,7 +47,7 @@ namespace JuteRugColorChanger
         private static Texture2D colorWheelTexture;
         private static Texture2D brightnessSliderTexture;
         private static Texture2D previewTexture;
-        private static Texture2D checkerTexture;
+        private static Texture2D previewBackdrop;
         private static Texture2D windowBackground;
         private static Texture2D buttonNormal;
         private static Texture2D buttonHover;
@@ -578,7 +578,7 @@ namespace JuteRugColorChanger
             previewTexture.Apply();
 
             // Preview backdrop
-            checkerTexture = CreateSolidTexture(new Color(0.3f, 0.3f, 0.3f, 1f));
+            previewBackdrop = CreateSolidTexture(new Color(0.3f, 0.3f, 0.3f, 1f));
 
             // Window background - dark gray
             windowBackground = CreateSolidTexture(new Color(0.12f, 0.12f, 0.14f, 0.96f));
@@ -602,7 +602,7 @@ namespace JuteRugColorChanger
             if (colorWheelTexture != null) Object.Destroy(colorWheelTexture);
             if (brightnessSliderTexture != null) Object.Destroy(brightnessSliderTexture);
             if (previewTexture != null) Object.Destroy(previewTexture);
-            if (checkerTexture != null) Object.Destroy(checkerTexture);
+            if (previewBackdrop != null) Object.Destroy(previewBackdrop);
             if (windowBackground != null) Object.Destroy(windowBackground);
             if (buttonNormal != null) Object.Destroy(buttonNormal);
             if (buttonHover != null) Object.Destroy(buttonHover);
@@ -734,7 +734,7 @@ namespace JuteRugColorChanger
 
             float previewSize = 44;
             Rect previewBox = new Rect(margin, y, previewSize, previewSize);
-            GUI.DrawTexture(previewBox, checkerTexture);
+            GUI.DrawTexture(previewBox, previewBackdrop);
             GUI.color = selectedColor;
             GUI.DrawTexture(previewBox, previewTexture);
             GUI.color = Color.white;
